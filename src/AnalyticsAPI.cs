@@ -22,6 +22,9 @@ namespace FlexAnalytics
         private string FAppId;
         private string AuthToken;
 
+        private string FServiceUri = "https://www.google.com";
+        public string ServiceUri { get { return FServiceUri; } set { FServiceUri = value; } }
+
         public void Authenticate(string userEmail, string password)
         {
             var parameters = new HttpParameterList();
@@ -31,7 +34,7 @@ namespace FlexAnalytics
             parameters.Add("service", "analytics");
             parameters.Add("source", FAppId);
 
-            string result = HttpPostGet.Post("https://www.google.com/accounts/ClientLogin", parameters, null);
+            string result = HttpPostGet.Post(ServiceUri + "/accounts/ClientLogin", parameters, null);
 
             var res = result.Split('\n');
             // First throws when no line starts with "Auth=", so the check below only catches an
@@ -51,7 +54,7 @@ namespace FlexAnalytics
         {
             List<Profile> profiles = new List<Profile>();
 
-            string result = HttpPostGet.Get("https://www.google.com/analytics/feeds/accounts/default", null, ExtraHeaders);
+            string result = HttpPostGet.Get(ServiceUri + "/analytics/feeds/accounts/default", null, ExtraHeaders);
             
 
 
@@ -113,7 +116,7 @@ namespace FlexAnalytics
             if (sort != null) parameters.Add("sort", sort);
             if (filters != null) parameters.Add("filters", filters);
             
-            string result = HttpPostGet.Get("https://www.google.com/analytics/feeds/data", parameters, ExtraHeaders);
+            string result = HttpPostGet.Get(ServiceUri + "/analytics/feeds/data", parameters, ExtraHeaders);
 
             // Column names are taken from the request strings, so they must match the "name"
             // attributes the service returns, e.g. "ga:date".
