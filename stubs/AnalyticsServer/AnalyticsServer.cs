@@ -201,11 +201,12 @@ namespace FlexAnalytics.Stubs
             int maxResults;
             if (int.TryParse(query["max-results"], out maxResults) && maxResults > 0) result = result.Take(maxResults);
 
+            string[] types = metricColumns.Select(Type).ToArray();
             var feed = Feed("urn:data:" + tableId, "Report for " + tableId);
             foreach (var row in result)
                 feed.Add(new XElement(Atom + "entry",
                                       dimensions.Select((d, i) => new XElement(Dxp + "dimension", new XAttribute("name", d), new XAttribute("value", row[i]))),
-                                      metrics.Select((m, i) => new XElement(Dxp + "metric", new XAttribute("name", m), new XAttribute("type", Type(metricColumns[i])),
+                                      metrics.Select((m, i) => new XElement(Dxp + "metric", new XAttribute("name", m), new XAttribute("type", types[i]),
                                                                             new XAttribute("value", ((decimal)row[dimensions.Length + i]).ToString(CultureInfo.InvariantCulture))))));
             return feed.ToString();
         }
