@@ -39,7 +39,7 @@ namespace FlexAnalytics
             var res = result.Split('\n');
             // First throws when no line starts with "Auth=", so the check below only catches an
             // empty line.
-            AuthToken = res.Select(x => x).Where(x => x.IndexOf("Auth=") == 0).First();
+            AuthToken = res.Where(x => x.IndexOf("Auth=") == 0).First();
             if (string.IsNullOrEmpty(AuthToken)) throw new ApplicationException("Error: Token returned by google is not valid");
 
             // Keeps everything after the first "=", e.g. "Auth=abc" gives "abc".
