@@ -71,13 +71,13 @@ namespace FlexAnalytics
                     foreach (var dtE in from entryTable in FeedData.Tables["entry"].AsEnumerable()
                                         join titleTable in FeedData.Tables["title"].AsEnumerable() on entryTable["entry_Id"] equals titleTable["entry_Id"]
                                         select new { entryTable, titleTable } into d
-                                        join linkTable in FeedData.Tables["link"].AsEnumerable() on d.entryTable["entry_id"] equals linkTable["entry_Id"]
+                                        join linkTable in FeedData.Tables["link"].AsEnumerable() on d.entryTable["entry_Id"] equals linkTable["entry_Id"]
                                         select new Profile
                                                      {
                                                          // The entry's generated row id becomes the profile
                                                          // Id, not an id sent by the service.
                                                          Id = (int)d.entryTable["entry_Id"],
-                                                         Updated = Convert.ToDateTime(d.entryTable["Updated"], CultureInfo.InvariantCulture),
+                                                         Updated = Convert.ToDateTime(d.entryTable["updated"], CultureInfo.InvariantCulture),
                                                          Title = (string)d.titleTable["title_Text"],
                                                          TableId = (string)d.entryTable["tableId"],
                                                          Link = (string)linkTable["rel"],
