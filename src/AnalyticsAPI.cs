@@ -68,7 +68,7 @@ namespace FlexAnalytics
                     FeedData.ReadXml(sr);
                     // Each entry is paired with its title and its links by the relation ids
                     // ReadXml generates; an entry with several links yields one Profile per link.
-                    foreach (var dtE in from entryTable in FeedData.Tables["entry"].AsEnumerable()
+                    foreach (var profile in from entryTable in FeedData.Tables["entry"].AsEnumerable()
                                         join titleTable in FeedData.Tables["title"].AsEnumerable() on entryTable["entry_Id"] equals titleTable["entry_Id"]
                                         select new { entryTable, titleTable } into d
                                         join linkTable in FeedData.Tables["link"].AsEnumerable() on d.entryTable["entry_Id"] equals linkTable["entry_Id"]
@@ -82,7 +82,7 @@ namespace FlexAnalytics
                                                          TableId = (string)d.entryTable["tableId"],
                                                          Link = (string)linkTable["rel"],
                                                      })
-                        profiles.Add(dtE);
+                        profiles.Add(profile);
                 }
 
             }
