@@ -176,9 +176,9 @@ namespace FlexAnalytics
         }
 
 
-        private void AddColumns(DataTable dt, String[] dimensionNames)
+        private void AddColumns(DataTable dt, String[] names)
         {
-            foreach (String name in dimensionNames)
+            foreach (String name in names)
             {
                 // Columns are untyped, since a cell may hold a double or a string.
                 dt.Columns.Add(name, typeof(object));
