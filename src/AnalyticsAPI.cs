@@ -211,9 +211,9 @@ namespace FlexAnalytics
                 var s = names[i];
                 // Matched by name rather than position, so the request order sets the column
                 // order; a name missing from the entry makes First throw.
-                var dest = dimOrMetric.Where(d => d.Attribute("name").Value == s);
-                var value = dest.First().Attribute("value");
-                string type = (string)dest.First().Attribute("type");
+                var matching = dimOrMetric.Where(d => d.Attribute("name").Value == s);
+                var value = matching.First().Attribute("value");
+                string type = (string)matching.First().Attribute("type");
                 switch (type)
                 {
                     // Only "integer" values become numbers, stored as double; all other types stay
